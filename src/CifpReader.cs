@@ -107,7 +107,7 @@ public static class CifpReader
         if (!File.Exists(path)) return;
         foreach (var line in File.ReadLines(path, Encoding.UTF8))
         {
-            var t = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var t = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Each line needs at least 5 tokens: lat, lon and id come first.
             if (t.Length < 5) continue;
             if (!double.TryParse(t[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)) continue;

@@ -50,7 +50,7 @@ public class FsdClient
             _log($"FSD 连接 {_cfg.FsdHost}:{_cfg.FsdPort} (TLS)");
 
             _ssl = TlsUtil.Connect(_cfg.FsdHost, _cfg.FsdPort, null, _ca, false, _log, ref _tcp);
-            _log($"TLS 握手完成: {_ssl.SslProtocol} / {_ssl.NegotiatedCipherSuite}");
+            _log($"TLS 握手完成: {_ssl.SslProtocol} / {_ssl.CipherAlgorithm}");
 
             var callsign = _cfg.Callsign;
             // An empty CID falls back to the callsign.

@@ -949,8 +949,9 @@ public class MainForm : Form
         {
             try
             {
-                var ssl = TlsUtil.Connect(h, p, saveCert: null, _ca, false, Append, out var tcp);
-                Append($"TLS({h}:{p}) 通过: {ssl.SslProtocol} / {ssl.NegotiatedCipherSuite}");
+                TcpClient? tcp = null;
+                var ssl = TlsUtil.Connect(h, p, saveCert: null, _ca, false, Append, ref tcp);
+                Append($"TLS({h}:{p}) 通过: {ssl.SslProtocol} / {ssl.CipherAlgorithm}");
                 ssl.Dispose(); tcp.Close();
             }
             catch (Exception ex) { Append($"TLS({h}:{p}) 失败: {ex.Message}"); }

@@ -8,6 +8,16 @@ using System.Text.Json;
 
 namespace PilotClient;
 
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new MainForm());
+    }
+}
+
 /// <summary>飞行员客户端配置（server/pilot_client.ini）。</summary>
 public class Config
 {
@@ -314,7 +324,7 @@ public class BridgeServer
             swConnect.Stop();
             // This measures TCP plus TLS setup time only, not message round trips.
             _latencyMs = (int)swConnect.ElapsedMilliseconds;
-            _log($"{tag} 上游 TLS 建立: {ssl.SslProtocol} / {ssl.NegotiatedCipherSuite} / 延时 {_latencyMs} ms");
+            _log($"{tag} 上游 TLS 建立: {ssl.SslProtocol} / {ssl.CipherAlgorithm} / 延时 {_latencyMs} ms");
             // Per-session flags are reset only once the new upstream exists, so each session gets
             // its own automatic flight plan.
             _activeSsl = ssl;
