@@ -297,6 +297,10 @@ public class MainForm : Form
                 : "语音 PTT 钩子安装失败：只能在客户端窗口内按住 F9");
         }
         catch (Exception ex) { Append("语音 PTT 初始化失败: " + ex.Message); }
+        // 钩子没装上时 F9 只在窗口内生效：KeyPreview 让任何控件有焦点时按键都先到窗体
+        KeyPreview = true;
+        KeyDown += (s, e) => { if (_pttHook == IntPtr.Zero && e.KeyCode == Keys.F9 && !_pttDown) { _pttDown = true; SetTalking(true); } };
+        KeyUp += (s, e) => { if (_pttHook == IntPtr.Zero && e.KeyCode == Keys.F9 && _pttDown) { _pttDown = false; SetTalking(false); } };
     }
 
     private IntPtr PttHook(int nCode, IntPtr wParam, IntPtr lParam)

@@ -239,6 +239,19 @@ public class ClientJobTests
     }
 
     [Fact]
+    public void F9_InsideTheWindow_TalksWhileHeld()
+    {
+        _ui.Login();
+        Assert.Equal(IntPtr.Zero, _ui.Ui(() => Get<IntPtr>(_ui.Form, "_pttHook")));
+        var engine = _ui.Ui(() => Get<MumbleClient>(_ui.Form, "_voice")).Voice!;
+        _ui.Ui(() => Call(_ui.Form, "OnKeyDown", new KeyEventArgs(Keys.F9)));
+        Assert.True(engine.Talking);
+        WaitFor(() => _ui.Text("_lblVoice").StartsWith("语音: 发言中（PTT）"), "talking label");
+        _ui.Ui(() => Call(_ui.Form, "OnKeyUp", new KeyEventArgs(Keys.F9)));
+        Assert.False(engine.Talking);
+    }
+
+    [Fact]
     public void RouteWindow_QueriesPicksJoiningProceduresAndWritesFms()
     {
         var route = _ui.Ui(() => new RouteForm(Get<Config>(_ui.Form, "_cfg"), Get<System.Security.Cryptography.X509Certificates.X509Certificate2Collection>(_ui.Form, "_ca"), _ => { }));
