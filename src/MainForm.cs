@@ -606,7 +606,8 @@ public class MainForm : Form
             // catch, so a refused connection also reports 0.
             await connect;
             sw.Stop();
-            _netLatency = (int)sw.ElapsedMilliseconds;
+            // A reachable server counts at least 1 ms, since 0 is the unreachable code.
+            _netLatency = Math.Max(1, (int)sw.ElapsedMilliseconds);
         }
         catch { _netLatency = 0; }
         finally { _pingBusy = false; UpdatePingLabel(); }
