@@ -27,7 +27,8 @@ wait_port() {
 
 start() {
     stop
-    rm -rf "$run/api"  # the API stand-in starts from data.json each time
+    # the API and voice stand-ins start from data.json each time
+    rm -rf "$run/api" "$run/murmur/murmur.sqlite"
     mkdir -p "$run/ca" "$run/pids" "$run/logs" "$run/api" "$run/murmur"
     cd "$run/ca"
     if [ ! -f server.crt ]; then
