@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# README command (b): starts the stand-ins, copies the stand-in X-Plane folder to run/xplane,
+# README command (b): starts the stand-ins, copies the stand-in X-Plane folder to run/xplane once,
 # installs the built client into its plugin's server/ folder and starts it there (on $DISPLAY, else
 # on an Xvfb of its own). Everything is left running; `stubs/servers.sh stop` ends it all.
 set -eu
@@ -7,7 +7,7 @@ top=$(cd "$(dirname "$0")" && pwd)
 run=$top/run
 "$top/stubs/servers.sh" start
 dotnet build "$top/src/PilotClient.csproj" -c Release -o "$run/build" -nologo -v q
-mkdir -p "$run/xplane" && cp -r "$top/stubs/xplane/." "$run/xplane/"
+[ -d "$run/xplane" ] || cp -r "$top/stubs/xplane" "$run/xplane"  # kept, like an X-Plane install
 server=$run/xplane/Resources/plugins/Rentatra_Plugin/server
 mkdir -p "$server"
 cp -r "$run/build/." "$server/"

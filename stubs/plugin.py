@@ -11,9 +11,9 @@ INI = os.path.join(here, "..", "run", "xplane", "Resources", "plugins", "Rentatr
 # phase, seconds, on ground, ground speed (kt) at start and end, COM1 tuned at the start of the phase
 PHASES = [("parked", 5, True, 0, 0, "118.600"), ("taxi out", 10, True, 15, 15, None),
           ("take-off roll", 5, True, 40, 150, None), ("climb", 25, False, 170, 420, "119.700"),
-          ("cruise", 30, False, 450, 450, "125.950"), ("descent", 30, False, 420, 220, "120.300"),
-          ("final", 6, False, 140, 140, "118.800"), ("rollout", 5, True, 120, 20, None),
-          ("taxi in", 10, True, 15, 15, "123.450"), ("stopped", 3, True, 0, 0, None)]
+          ("cruise", 30, False, 450, 450, "125.950"), ("descent", 30, False, 420, 220, "123.450"),
+          ("final", 6, False, 140, 140, "120.300"), ("rollout", 5, True, 120, 20, "118.800"),
+          ("taxi in", 10, True, 15, 15, None), ("stopped", 3, True, 0, 0, None)]
 
 
 def read_ini(path):
