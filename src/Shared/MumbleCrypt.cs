@@ -22,52 +22,40 @@ public sealed class MumbleCrypt : IDisposable
     /// <summary>加密 len 字节，tag 得到 16 字节认证标签。</summary>
     public void Encrypt(byte[] plain, byte[] cipher, int len, byte[] nonce, byte[] tag)
     {
-        var delta = new byte[Block];
-        var checksum = new byte[Block];
-        var tmp = new byte[Block];
-        _enc.TransformBlock(nonce, 0, Block, delta, 0);
-        var pos = 0;
-        for (; len - pos > Block; pos += Block)
-        {
-            Times2(delta);
-            Xor(tmp, delta, plain, pos);
-            _enc.TransformBlock(tmp, 0, Block, tmp, 0);
-            for (var i = 0; i < Block; i++) cipher[pos + i] = (byte)(delta[i] ^ tmp[i]);
-            Xor(checksum, checksum, plain, pos);
-        }
-        var pad = LastPad(delta, len - pos);
-        Array.Copy(plain, pos, tmp, 0, len - pos);
-        Array.Copy(pad, len - pos, tmp, len - pos, Block - (len - pos));
-        Xor(checksum, checksum, tmp, 0);
-        for (var i = 0; i < len - pos; i++) cipher[pos + i] = (byte)(tmp[i] ^ pad[i]);
-        Tag(delta, checksum, tag);
+        Ocb(plain, cipher, len, nonce, tag, false);
     }
 
     /// <summary>解密 len 字节；标签与 tag 一致才返回 true。</summary>
     public bool Decrypt(byte[] cipher, byte[] plain, int len, byte[] nonce, byte[] tag)
     {
+        var want = new byte[Block];
+        Ocb(cipher, plain, len, nonce, want, true);
+        return want.SequenceEqual(tag);
+    }
+
+    /// <summary>OCB2：整块走 AES（解密时走 AES 逆运算），末块与密钥流异或，校验和总是取明文。</summary>
+    private void Ocb(byte[] src, byte[] dst, int len, byte[] nonce, byte[] tag, bool decrypt)
+    {
         var delta = new byte[Block];
         var checksum = new byte[Block];
         var tmp = new byte[Block];
         _enc.TransformBlock(nonce, 0, Block, delta, 0);
+        var plain = decrypt ? dst : src;
         var pos = 0;
         for (; len - pos > Block; pos += Block)
         {
             Times2(delta);
-            Xor(tmp, delta, cipher, pos);
-            _dec.TransformBlock(tmp, 0, Block, tmp, 0);
-            for (var i = 0; i < Block; i++) plain[pos + i] = (byte)(delta[i] ^ tmp[i]);
+            Xor(tmp, delta, src, pos);
+            (decrypt ? _dec : _enc).TransformBlock(tmp, 0, Block, tmp, 0);
+            for (var i = 0; i < Block; i++) dst[pos + i] = (byte)(delta[i] ^ tmp[i]);
             Xor(checksum, checksum, plain, pos);
         }
-        var pad = LastPad(delta, len - pos);
-        Array.Copy(cipher, pos, tmp, 0, len - pos);
-        Array.Clear(tmp, len - pos, Block - (len - pos));
-        Xor(tmp, tmp, pad, 0);
-        Xor(checksum, checksum, tmp, 0);
-        Array.Copy(tmp, 0, plain, pos, len - pos);
-        var want = new byte[Block];
-        Tag(delta, checksum, want);
-        return want.SequenceEqual(tag);
+        var rest = len - pos;
+        var pad = LastPad(delta, rest);
+        for (var i = 0; i < rest; i++) dst[pos + i] = (byte)(src[pos + i] ^ pad[i]);
+        Array.Copy(plain, pos, pad, 0, rest);
+        Xor(checksum, checksum, pad, 0);
+        Tag(delta, checksum, tag);
     }
 
     /// <summary>
