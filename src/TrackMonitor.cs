@@ -12,7 +12,7 @@ public class TrackMonitor
     private const double MovingKt = 3;
 
     private readonly object _lock = new();
-    private bool _airborne, _touchedDown;
+    private bool _touchedDown;
     private DateTime _prevAirAt, _lastAirAt;
     private double _prevAirAlt, _lastAirAlt;
     private int _airReports, _touchdownFpm;
@@ -50,7 +50,6 @@ public class TrackMonitor
             MaxAltFt = Math.Max(MaxAltFt, alt);
             if (!onGround)
             {
-                _airborne = true;
                 _prevAirAt = _lastAirAt;
                 _prevAirAlt = _lastAirAlt;
                 _lastAirAt = now;
@@ -59,10 +58,9 @@ public class TrackMonitor
                 return;
             }
             if (BlockOff == null && gs >= MovingKt) BlockOff = now;
-            if (_airborne)
+            if (_airReports > 0)
             {
                 // 接地：用最后两次空中报位算垂直速度
-                _airborne = false;
                 _touchedDown = true;
                 var minutes = (_lastAirAt - _prevAirAt).TotalMinutes;
                 _touchdownFpm = _airReports >= 2 && minutes > 0 ? (int)Math.Round((_lastAirAlt - _prevAirAlt) / minutes) : 0;
@@ -89,7 +87,7 @@ public class TrackMonitor
     {
         lock (_lock)
         {
-            HasPosition = _airborne = _touchedDown = false;
+            HasPosition = _touchedDown = false;
             LastLat = LastLon = MaxAltFt = DistanceNm = 0;
             BlockOff = BlockOn = null;
             _airReports = _touchdownFpm = 0;
