@@ -115,13 +115,13 @@ public class MumbleClient
         if (wasRunning) _log("语音已断开");
     }
 
-    /// <summary>一帧 Opus 语音装进隧道报文：头字节（类型/目标）、序号、长度（末帧带结束位）、数据。</summary>
+    /// <summary>一帧 Opus 语音装进隧道报文：头字节（类型/目标）、序号（首个 10 ms 帧的编号，一包 20 ms 占 2 个）、长度（末帧带结束位）、数据。</summary>
     internal void SendVoice(byte[] opus, int len, bool last)
     {
         if (!Ready) return;
         var ms = new MemoryStream();
         ms.WriteByte((byte)((OpusType << 5) | (LoopbackTest ? LoopbackTarget : 0)));
-        WriteVarint(ms, Interlocked.Increment(ref _sequence));
+        WriteVarint(ms, Interlocked.Add(ref _sequence, 2) - 2);
         WriteVarint(ms, len | (last ? 0x2000 : 0));
         ms.Write(opus, 0, len);
         Send(MsgUdpTunnel, ms.ToArray());
