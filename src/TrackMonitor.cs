@@ -60,10 +60,10 @@ public class TrackMonitor
             if (BlockOff == null && gs >= MovingKt) BlockOff = now;
             if (_airReports > 0)
             {
-                // 接地：用最后两次空中报位算垂直速度
+                // 接地：用最后两次空中报位算垂直速度；不足两次（如弹跳）保留已算出的接地率
                 _touchedDown = true;
                 var minutes = (_lastAirAt - _prevAirAt).TotalMinutes;
-                _touchdownFpm = _airReports >= 2 && minutes > 0 ? (int)Math.Round((_lastAirAlt - _prevAirAlt) / minutes) : 0;
+                if (_airReports >= 2 && minutes > 0) _touchdownFpm = (int)Math.Round((_lastAirAlt - _prevAirAlt) / minutes);
                 _airReports = 0;
             }
             if (_touchedDown && BlockOn == null && gs < MovingKt) BlockOn = now;

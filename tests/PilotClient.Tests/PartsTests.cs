@@ -27,6 +27,8 @@ public class PartsTests
         Report(1260, 25.5, 400, 140, false);
         Assert.False(t.Landed);
         Report(1270, 25.5, 13, 130, true);
+        Report(1275, 25.5, 20, 125, false);
+        Report(1280, 25.5, 13, 120, true);
         Report(1500, 25.5, 13, 0, true);
 
         Assert.Equal(at.AddSeconds(60), t.BlockOff);
