@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Rentatra.Client.Shared;
 using static PilotClient.Tests.Private;
@@ -157,6 +158,8 @@ public class ClientJobTests
         Assert.Contains("allowed_types=B738,B38M", PluginIniText);
         Assert.Contains("plan_type=B738", PluginIniText);
         Assert.Contains("签派单: MU5561", _ui.Log.Substring(from));
+        var mine = HubApi.GetDispatch(Get<Config>(_ui.Form, "_cfg"), Get<X509Certificate2Collection>(_ui.Form, "_ca"), UiHost.Callsign, _ => { });
+        Assert.True(mine!.Mine, "the hub does not hold the claim");
 
         _ui.Ui(() =>
         {
@@ -254,7 +257,7 @@ public class ClientJobTests
     [Fact]
     public void RouteWindow_QueriesPicksJoiningProceduresAndWritesFms()
     {
-        var route = _ui.Ui(() => new RouteForm(Get<Config>(_ui.Form, "_cfg"), Get<System.Security.Cryptography.X509Certificates.X509Certificate2Collection>(_ui.Form, "_ca"), _ => { }));
+        var route = _ui.Ui(() => new RouteForm(Get<Config>(_ui.Form, "_cfg"), Get<X509Certificate2Collection>(_ui.Form, "_ca"), _ => { }));
         _ui.Ui(() => route.Show());
         var task = _ui.Ui(() => (Task)Call(route, "DoQuery")!);
         Assert.True(task.Wait(30000));

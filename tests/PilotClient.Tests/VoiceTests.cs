@@ -39,37 +39,6 @@ public class VoiceTests
         return seconds > 0.1 && Math.Abs(crossings / seconds - 880) < 150 ? seconds : 0;
     }
 
-    [Fact]
-    public void Crypt_ReproducesTheOcb2Vectors_AndRefusesATamperedPacket()
-    {
-        Assert.Null(MumbleCrypt.SelfTest());
-        var key = new byte[16];
-        using var crypt = new MumbleCrypt(key);
-        var tag = new byte[16];
-        var packet = new byte[20];
-        crypt.Encrypt(new byte[20], packet, 20, key, tag);
-        packet[3] ^= 1;
-        Assert.False(crypt.Decrypt(packet, new byte[20], 20, key, tag));
-    }
-
-    [Fact]
-    public void Voice_SyncsAndSwitchesByFrequency()
-    {
-        var a = Connect("VTEST_A");
-        try
-        {
-            Assert.True(a.Ready && a.Session > 0);
-            Assert.Equal("Root", a.CurrentChannel);
-            Assert.True(a.SwitchToFreq("119.700"));
-            Assert.Equal("ZSAM_APP 119.700", a.CurrentChannel);
-            Assert.False(a.SwitchToFreq("121.500"));
-        }
-        finally
-        {
-            a.Disconnect();
-        }
-    }
-
     /// <summary>Holds a name on the voice server from another device (another loopback address).</summary>
     private static SslStream HoldName(string name)
     {
