@@ -121,13 +121,16 @@ public class FsdClient
     {
         var buf = new byte[4096];
         string acc = "";
+        // One decoder for the stream keeps a UTF-8 character that is split across two reads whole.
+        var utf8 = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
         try
         {
             while (_running)
             {
                 int n = _ssl!.Read(buf, 0, buf.Length);
                 if (n <= 0) break;
-                acc += Encoding.UTF8.GetString(buf, 0, n);
+                acc += new string(chars, 0, utf8.GetChars(buf, 0, n, chars, 0));
                 while (true)
                 {
                     // Lines end at '\n' and a trailing '\r' is trimmed. Text after the last

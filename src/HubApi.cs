@@ -59,14 +59,17 @@ namespace PilotClient
                 // ── read the whole response (Connection: close → until EOF) ──
                 byte[] buf = new byte[8192];
                 StringBuilder raw = new StringBuilder();
+                // Latin-1 keeps one character per byte, so chunk sizes count bytes and a UTF-8
+                // character split across two reads stays whole; the body is decoded as UTF-8 below.
+                Encoding latin1 = Encoding.GetEncoding(28591);
                 // Reading ends on EOF, on the chunked terminator, or once more than 524288
-                // characters have collected. The body is therefore never larger than that limit
+                // bytes have collected. The body is therefore never larger than that limit
                 // plus one read.
                 for (;;)
                 {
                     int n = ssl.Read(buf, 0, buf.Length);
                     if (n <= 0) break;
-                    raw.Append(Encoding.UTF8.GetString(buf, 0, n));
+                    raw.Append(latin1.GetString(buf, 0, n));
                     // A chunked END is "\r\n0\r\n\r\n".
                     if (raw.ToString().IndexOf("\r\n0\r\n", StringComparison.Ordinal) >= 0
                         || raw.Length > 524288) break;
@@ -88,7 +91,7 @@ namespace PilotClient
                 // Any header that contains "chunked" anywhere triggers decoding.
                 if (headers.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
                     body = Dechunk(body);
-                return ExtractJson(body);
+                return ExtractJson(Encoding.UTF8.GetString(latin1.GetBytes(body)));
             }
             catch (Exception e)
             {
@@ -134,9 +137,9 @@ namespace PilotClient
 
         /// <summary>
         /// This decodes "5\r\nhello\r\n0\r\n\r\n" to "hello". If a size line fails to parse, the
-        /// text decoded so far is kept.
+        /// text decoded so far is kept. Sizes count characters, so s holds one character per byte.
         /// </summary>
-        private static string Dechunk(string s)
+        internal static string Dechunk(string s)
         {
             StringBuilder sb = new StringBuilder();
             try

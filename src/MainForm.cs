@@ -439,7 +439,7 @@ public class MainForm : Form
     {
         if (id.Length < 3 || id.Length > 16) return false;
         foreach (var ch in id)
-            if (!(char.IsLetterOrDigit(ch) || ch == '_')) return false;
+            if (!(ch < 128 && char.IsLetterOrDigit(ch) || ch == '_')) return false;
         return true;
     }
 
@@ -651,8 +651,10 @@ public class MainForm : Form
     {
         RefreshFsdLabel();
         UpdateLoginButton();
-        // This keys on the label prefix, so it fires only while the label still reads "语音: 在线".
-        if (_voice is not null && !_voice.Ready && _lblVoice.Text.StartsWith("语音: 在线", StringComparison.Ordinal))
+        // This keys on the label text, so it fires only while the label still shows voice online:
+        // "语音: 在线 (…)", or the channel after " · " once the label was rewritten.
+        if (_voice is not null && !_voice.Ready && (_lblVoice.Text.StartsWith("语音: 在线", StringComparison.Ordinal)
+            || _lblVoice.Text.Contains(" · ")))
         {
             _lblVoice.Text = "语音: 已断开（可点“退出登录”后重新登录）";
             _lblVoice.ForeColor = System.Drawing.Color.Firebrick;

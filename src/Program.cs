@@ -297,7 +297,7 @@ public class BridgeServer
 
     private void Handle(TcpClient client)
     {
-        var tag = $"插件#{++_clients}";
+        var tag = $"插件#{Interlocked.Increment(ref _clients)}";
         TcpClient? up = null;
         SslStream? ssl = null;
         try
@@ -398,6 +398,9 @@ public class BridgeServer
     {
         var buf = new byte[4096];
         var acc = new StringBuilder();
+        // One decoder per stream keeps a UTF-8 character that is split across two reads whole.
+        var utf8 = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
         while (_running || from != null)
         {
             int n;
@@ -415,7 +418,7 @@ public class BridgeServer
             if (tapLines && !isDown)
             {
                 // 插件侧报文按行拆分：#ACF 机型行只在本地处理，#AP 登录行记下呼号后照常转发。
-                acc.Append(Encoding.UTF8.GetString(buf, 0, n));
+                acc.Append(chars, 0, utf8.GetChars(buf, 0, n, chars, 0));
                 // Bounds text without a newline. For example, at 20000 chars the first 11808 are
                 // dropped and 8192 are kept.
                 if (acc.Length > 16384) acc.Remove(0, acc.Length - 8192);
@@ -525,7 +528,7 @@ public class BridgeServer
             else if (tapLines)
             {
                 // 上游 FSD UTF-8 行：对 $ER/$TM/$FP 输出摘要到活动日志（拼行后再匹配）
-                TapLines(acc, buf, n, isDown, injectTarget, writeLock, dir);
+                TapLines(acc, chars, utf8.GetChars(buf, 0, n, chars, 0), isDown, injectTarget, writeLock, dir);
                 try
                 {
                     if (writeLock != null)
@@ -581,12 +584,12 @@ public class BridgeServer
     }
 
     /// <summary>
-    /// Splits server text into lines for inspection only. The caller forwards the raw bytes
+    /// Splits server text, decoded by the caller's stream decoder, into lines for inspection only. The caller forwards the raw bytes
     /// unchanged whether or not a line is complete.
     /// </summary>
-    private void TapLines(StringBuilder acc, byte[] buf, int n, bool isDown, SslStream? injectTarget, object? writeLock, string dir)
+    private void TapLines(StringBuilder acc, char[] text, int n, bool isDown, SslStream? injectTarget, object? writeLock, string dir)
     {
-        acc.Append(Encoding.UTF8.GetString(buf, 0, n));
+        acc.Append(text, 0, n);
         // Same bound as the plugin side, halved: over 8192 chars only the last 4096 are kept.
         if (acc.Length > 8192) acc.Remove(0, acc.Length - 4096);
         while (true)
@@ -613,8 +616,10 @@ public class BridgeServer
                     }
 
                 // Only the first $TM of a session triggers injection, because InjectPlanNow sets
-                // _fpSent before anything else.
+                // _fpSent before anything else. The check holds the write lock, as the 5 s
+                // fallback's does, so only one of the two sends a plan.
                 if (line.StartsWith("$TM", StringComparison.Ordinal))
+                    lock (_sslWriteLock)
                     if (!_fpSent) // $TM 即登录成功
                     {
                         _fsdAuthenticated = true;
@@ -717,10 +722,13 @@ public class BridgeServer
                     return;
                 }
 
-                _fpSent = true;
                 var bytes = Encoding.UTF8.GetBytes(fp + "\r\n");
                 lock (writeLock)
                 {
+                    // Checked again under the lock the $TM path holds, since a $TM may have sent
+                    // its plan while this one was built.
+                    if (_fpSent) return;
+                    _fpSent = true;
                     target.Write(bytes, 0, bytes.Length);
                     target.Flush();
                 }

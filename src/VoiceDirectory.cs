@@ -31,17 +31,21 @@ namespace PilotClient
 
                 var sb = new StringBuilder();
                 var buf = new byte[4096];
+                // Latin-1 keeps one character per byte, as HubApi reads, so chunk sizes count
+                // bytes; the body is decoded as UTF-8 below.
+                var latin1 = Encoding.GetEncoding(28591);
                 while (true)
                 {
                     int r = ssl.Read(buf, 0, buf.Length);
                     if (r <= 0) break;
-                    sb.Append(Encoding.UTF8.GetString(buf, 0, r));
-                    // Caps the response at about 512K characters in case the server never closes.
+                    sb.Append(latin1.GetString(buf, 0, r));
+                    // Caps the response at about 512K bytes in case the server never closes.
                     if (sb.Length > 512 * 1024) break;      // 防御上限
-                    // Stops reading early once "users" appears and the text so far ends with a
-                    // closing brace.
+                    // Stops reading early once "users" appears and the text so far ends with the
+                    // closing brace of the whole JSON object.
                     if (sb.ToString().IndexOf("\"users\"", StringComparison.Ordinal) >= 0
-                        && sb.ToString().TrimEnd().EndsWith("}", StringComparison.Ordinal))
+                        && sb.ToString().TrimEnd().EndsWith("}", StringComparison.Ordinal)
+                        && IsWholeJson(sb.ToString()))
                         break;                              // 解到 users 且拿到尾括号即足够
                 }
 
@@ -51,6 +55,9 @@ namespace PilotClient
                 if (bodyStart < 0) { if (log != null) log("语音在线检查: 响应无正文"); return -1; }
                 // Skips the blank line that separates the headers from the body.
                 string body = resp.Substring(bodyStart + 4);
+                if (resp.Substring(0, bodyStart).IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+                    body = HubApi.Dechunk(body);
+                body = Encoding.UTF8.GetString(latin1.GetBytes(body));
                 // Drops any bytes before the first brace so the JSON parser starts at the object.
                 int brace = body.IndexOf('{');
                 if (brace < 0) { if (log != null) log("语音在线检查: 响应不是 JSON"); return -1; }
@@ -75,6 +82,15 @@ namespace PilotClient
             {
                 try { tcp?.Close(); } catch { }
             }
+        }
+
+        /// <summary>True once the text from the first brace after the headers parses as JSON.</summary>
+        private static bool IsWholeJson(string resp)
+        {
+            int brace = resp.IndexOf('{', Math.Max(0, resp.IndexOf("\r\n\r\n", StringComparison.Ordinal)));
+            if (brace < 0) return false;
+            try { using (JsonDocument.Parse(resp.Substring(brace))) return true; }
+            catch (JsonException) { return false; }
         }
 
         /// <summary>

@@ -47,9 +47,11 @@ namespace PilotClient
         public void Stop()
         {
             // Closing the socket unblocks Receive. The exception lands in the catch, which sees
-            // _running false and exits.
+            // _running false and exits; the join waits for that, so a following Start gets a
+            // listener of its own.
             _running = false;
             try { _udp?.Close(); } catch { }
+            _th?.Join();
             _udp = null;
         }
 
@@ -66,14 +68,16 @@ namespace PilotClient
                     string f = Norm(Encoding.UTF8.GetString(data));
                     if (f.Length == 0) continue;
                     if (f == LastFreq) continue;          // 重复丢弃
-                    LastFreq = f;
                     // Raised on the background listener thread, not the UI thread. It fires only
-                    // when the value changes.
+                    // when the value changes; LastFreq follows once it is delivered, so a failed
+                    // delivery is tried again with the next push.
                     OnFrequency?.Invoke(f);
+                    LastFreq = f;
                 }
-                catch
+                catch (Exception e)
                 {
                     if (!_running) break;
+                    _log("频率推送处理失败: " + e.Message);
                     // Waits briefly after an error so repeated failures do not spin the loop.
                     Thread.Sleep(80);
                 }

@@ -2,7 +2,7 @@
 # Stand-in for the Hub, map and voice HTTPS APIs (hub./map./voice.rentatra.com on one port):
 # dispatch plans, claim, pilot authorization, PIREP, voice token, frequency -> voice channel,
 # airway route query and the voice server's online users (read from mumble-server over Ice).
-import argparse, heapq, json, math, os, secrets, ssl, threading, time
+import argparse, heapq, json, math, os, re, secrets, ssl, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, quote
 
@@ -221,10 +221,13 @@ class Handler(BaseHTTPRequestHandler):
             code, body = 500, {"error": "%s: %s" % (type(e).__name__, e)}
         data = json.dumps(body, ensure_ascii=False).encode("utf-8")
         self.send_response(code)
-        for k, v in (("Content-Type", "application/json; charset=utf-8"), ("Content-Length", len(data)),
+        for k, v in (("Content-Type", "application/json; charset=utf-8"), ("Transfer-Encoding", "chunked"),
                      ("Connection", "close")): self.send_header(k, v)
         self.end_headers()
-        self.wfile.write(data)
+        # streamed as a JSON encoder produces it: a chunk up to each closing brace, each its own write
+        for part in filter(None, re.split(rb"(?<=})", data)):
+            self.wfile.write(b"%x\r\n%s\r\n" % (len(part), part))
+        self.wfile.write(b"0\r\n\r\n")
         self.close_connection = True
 
     def do_GET(self): self.answer("GET")

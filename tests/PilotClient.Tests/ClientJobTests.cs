@@ -89,6 +89,8 @@ public class ClientJobTests
     public void Logout_DropsVoiceAndBridge_AndLoginStartsTheBridgeAgain()
     {
         _ui.Login();
+        _ui.Ui(() => Get<TcpClient>(Get<MumbleClient>(_ui.Form, "_voice"), "_tcp").Client.Shutdown(SocketShutdown.Both));
+        WaitFor(() => _ui.Text("_lblVoice").StartsWith("语音: 已断开"), "the dropped voice session on the label");
         _ui.Ui(() => Call(_ui.Form, "DoLogout"));
         Assert.Equal("语音: 已退出", _ui.Text("_lblVoice"));
         Assert.Equal("联飞: 已退出", _ui.Text("_lblFsd"));

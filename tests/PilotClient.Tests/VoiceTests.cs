@@ -54,9 +54,10 @@ public class VoiceTests
     }
 
     [Fact]
-    public void Voice_NameHeldElsewhere_IsRejectedWithTheServersReason()
+    public void Voice_NameHeldElsewhere_IsCountedOnline_AndRejectedWithTheServersReason()
     {
         using var holder = HoldName("VTEST_H");
+        Assert.Equal(1, VoiceDirectory.CountOnline(Get<Config>(_ui.Form, "_cfg"), Get<X509Certificate2Collection>(_ui.Form, "_ca"), "VTEST_H", _ => { }));
         var c = Connect("VTEST_H");
         Assert.True(c.Rejected);
         Assert.False(c.Ready);
