@@ -584,8 +584,8 @@ public class BridgeServer
     }
 
     /// <summary>
-    /// Splits server text, decoded by the caller's stream decoder, into lines for inspection only. The caller forwards the raw bytes
-    /// unchanged whether or not a line is complete.
+    /// Splits server text, decoded by the caller's stream decoder, into lines for inspection only.
+    /// The caller forwards the raw bytes unchanged whether or not a line is complete.
     /// </summary>
     private void TapLines(StringBuilder acc, char[] text, int n, bool isDown, SslStream? injectTarget, object? writeLock, string dir)
     {
