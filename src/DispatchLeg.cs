@@ -7,7 +7,7 @@ public class DispatchLeg
     public string FlightNo = "";
     public string Dep = "";
     public string Arr = "";
-    public string EtD = "";
+    public string Etd = "";
     public string AcftReg = "";           // 计划注册号（可能为空）
     public string TypeCode = "";          // 机型代码
     public int CruiseFl;
@@ -50,13 +50,13 @@ public class DispatchLeg
     }
 
     /// <summary>计划出发时间 → HHmm，无法解析时为 0000。</summary>
-    private string EtDHhmm()
+    private string EtdHhmm()
     {
         try
         {
-            // Any parse failure, including an empty EtD, gives "0000". The output uses the 24-hour
+            // Any parse failure, including an empty Etd, gives "0000". The output uses the 24-hour
             // clock, so "08:05" gives "0805".
-            var dt = DateTime.Parse(EtD, System.Globalization.CultureInfo.InvariantCulture);
+            var dt = DateTime.Parse(Etd, System.Globalization.CultureInfo.InvariantCulture);
             return dt.ToString("HHmm");
         }
         catch { }
@@ -74,14 +74,14 @@ public class DispatchLeg
         var remark = ("RENTATRA VA DISPATCH " + FlightRef).Replace(":", " ");
         // An empty route becomes "DCT".
         var route = string.IsNullOrWhiteSpace(Route) ? "DCT" : Route.Replace(":", " ");
-        // These fixed values fill the four HH/mm fields after the destination, in the order h, hh,
-        // mm, off.
-        int h = 1, hh = 0, mm = 4, off = 0;
+        // These fixed values fill the four HH/mm fields after the destination: time en route, then
+        // fuel on board.
+        int hoursEnroute = 1, minutesEnroute = 0, hoursFuel = 4, minutesFuel = 0;
         // The flight type is always V. CruiseFl is written twice, and the same ETD time fills both
         // departure fields.
         return "$FP" + callsign + ":*A:V:" + TypeCode + ":" + CruiseFl + ":" + Dep + ":"
-            + EtDHhmm() + ":" + EtDHhmm() + ":" + CruiseFl + ":" + Arr + ":"
-            + h + ":" + hh + ":" + mm + ":" + off + ":" + altAirport + ":" + remark + ":" + route;
+            + EtdHhmm() + ":" + EtdHhmm() + ":" + CruiseFl + ":" + Arr + ":"
+            + hoursEnroute + ":" + minutesEnroute + ":" + hoursFuel + ":" + minutesFuel + ":" + altAirport + ":" + remark + ":" + route;
     }
 }
 

@@ -214,7 +214,7 @@ namespace PilotClient
                         FlightRef = Str(plan, "flight_ref"),
                         FlightNo = Str(plan, "flight_no"),
                         Dep = Str(plan, "dep"), Arr = Str(plan, "arr"),
-                        EtD = Str(plan, "etd"),
+                        Etd = Str(plan, "etd"),
                         AcftReg = Str(plan, "acft_reg"), TypeCode = Str(plan, "type_code"),
                         Route = Str(plan, "route"),
                         Status = Str(plan, "status"),
