@@ -18,7 +18,7 @@ public class MainForm : Form
     private CheckBox _chkFp = null!, _chkAutoPirep = null!, _chkVoiceAuto = null!;
     private MumbleClient? _voice;
     private BridgeServer _bridge;
-    private VoiceFreq? _vfr;
+    private VoiceFreq? _voiceFreq;
     private System.Net.HttpListener? _acct;
     private DispatchLeg? _leg;
     private readonly TrackMonitor _track = new();
@@ -188,11 +188,11 @@ public class MainForm : Form
         _pingTimer.Start();
         // The first probe runs at once instead of waiting for the first 10 s tick.
         _ = MeasureFsdLatencyAsync();
-        _vfr = new VoiceFreq(Append);
+        _voiceFreq = new VoiceFreq(Append);
         // OnFrequency comes from VoiceFreq's thread. If BeginInvoke throws, the handler runs
         // inline instead.
-        _vfr.OnFrequency += fq => { try { BeginInvoke(new Action(() => OnComFreq(fq))); } catch { OnComFreq(fq); } };
-    _vfr.Start(_cfg.VoiceFreqPort);
+        _voiceFreq.OnFrequency += fq => { try { BeginInvoke(new Action(() => OnComFreq(fq))); } catch { OnComFreq(fq); } };
+        _voiceFreq.Start(_cfg.VoiceFreqPort);
 
         RefreshFsdLabel();
 
@@ -266,13 +266,13 @@ public class MainForm : Form
         if (m.Msg == 0x0312 /*WM_HOTKEY*/ && m.WParam.ToInt32() == 9001)
         {
             var vc = _voice;
-            if (vc?.Voice is { } vv)
+            if (vc?.Voice is { } engine)
             {
                 // LoopbackTest is switched on only around the tone call and switched back off
                 // right after it.
                 try { vc.LoopbackTest = true; } catch { }
                 Append("语音自测：发送 2 秒 440Hz 测试音");
-                vv.SendTestTone(2000);
+                engine.SendTestTone(2000);
                 try { vc.LoopbackTest = false; } catch { }
             }
             else Append("语音还没就绪，测试音发不出去");
@@ -895,7 +895,7 @@ public class MainForm : Form
         _lblVoice.Text = "语音: 连接中…";
         _lblVoice.ForeColor = System.Drawing.Color.DarkOrange;
         _voice = new MumbleClient(_cfg.ToVoiceConfig(), _ca, Append);
-            if (!await _voice.ConnectAsync(audioToken))
+        if (!await _voice.ConnectAsync(audioToken))
         {
             _lblVoice.Text = "语音: 连接失败";
             _lblVoice.ForeColor = System.Drawing.Color.Firebrick;
@@ -938,8 +938,8 @@ public class MainForm : Form
             }
             // Replays the last COM1 frequency, so the channel follows a frequency that was tuned
             // before voice came up.
-            if (_voice is { Ready: true } && _vfr is not null && _vfr.LastFreq.Length > 0)
-                await Guard("按当前频率落位", () => SwitchByFreq(_vfr.LastFreq));
+            if (_voice is { Ready: true } && _voiceFreq is not null && _voiceFreq.LastFreq.Length > 0)
+                await Guard("按当前频率落位", () => SwitchByFreq(_voiceFreq.LastFreq));
         }
         else
         {
@@ -1037,7 +1037,7 @@ public class MainForm : Form
     {
         try { _loop?.Stop(); } catch { }
         try { _pingTimer?.Stop(); } catch { }
-        try { _vfr?.Stop(); } catch { }
+        try { _voiceFreq?.Stop(); } catch { }
         try { _voice?.Disconnect(); } catch { }
         try { _bridge?.Stop(); } catch { }
         base.OnFormClosing(e);
