@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Rentatra.Client.Shared;
 
 namespace PilotClient;
 
@@ -107,7 +108,7 @@ public class Config
         if (!string.IsNullOrEmpty(enc))
         {
             // If decryption yields nothing, any plain password read above is kept.
-            var plain = Rentatra.Client.Shared.Dpapi.Unprotect(enc);
+            var plain = Dpapi.Unprotect(enc);
             if (!string.IsNullOrEmpty(plain)) c.Password = plain;
         }
         // Same fallback as Save, so an empty cid always round-trips as the callsign.
@@ -130,7 +131,7 @@ public class Config
         var enc = "";
         try
         {
-            enc = Rentatra.Client.Shared.Dpapi.Protect(Password);          // 密钥环：Windows DPAPI 加密落盘
+            enc = Dpapi.Protect(Password);          // 密钥环：Windows DPAPI 加密落盘
         }
         catch
         {
@@ -148,9 +149,9 @@ public class Config
         File.WriteAllText(IniPath(), sb.ToString(), new UTF8Encoding(false));
     }
 
-    public Rentatra.Client.Shared.VoiceConfig ToVoiceConfig()
+    public VoiceConfig ToVoiceConfig()
     {
-        return new Rentatra.Client.Shared.VoiceConfig { VoiceHost = VoiceHost, VoicePort = VoicePort, Callsign = Callsign, Password = Password };
+        return new VoiceConfig { VoiceHost = VoiceHost, VoicePort = VoicePort, Callsign = Callsign, Password = Password };
     }
 
     public static string BuiltinSummary()
@@ -316,10 +317,10 @@ public class BridgeServer
             _log($"{tag} 接入 127.0.0.1:{ListenPort}，正在建 TLS 上游 → {_cfg.FsdHost}:{_cfg.FsdPort}");
             client.NoDelay = true;
             // TLS 失败只关本通道，监听继续，插件可重连重试。
-            var swConnect = System.Diagnostics.Stopwatch.StartNew();
+            var swConnect = Stopwatch.StartNew();
             // up is passed by ref so whatever socket gets assigned is closed in finally, even if
             // the TLS step throws.
-            ssl = Rentatra.Client.Shared.TlsUtil.Connect(
+            ssl = TlsUtil.Connect(
                 _cfg.FsdHost, _cfg.FsdPort, null, _ca, false, _log, ref up);
             swConnect.Stop();
             // This measures TCP plus TLS setup time only, not message round trips.
@@ -434,13 +435,13 @@ public class BridgeServer
                     {
                         try
                         {
-                            // Format #ACF:type:extra, both upper-cased. An empty type is not
+                            // Format #ACF:type:tail, both upper-cased. An empty type is not
                             // reported, but the line is still withheld from upstream.
                             var p = line.Split(':');
                             var t = p.Length > 1 ? p[1].Trim().ToUpperInvariant() : "";
-                            var swc = p.Length > 2 ? p[2].Trim().ToUpperInvariant() : "";
-                            if (!string.IsNullOrEmpty(t)) OnAircraftInfo?.Invoke(t, swc);
-                            _log($"{dir} XP 机型 {t} / {swc}");
+                            var tail = p.Length > 2 ? p[2].Trim().ToUpperInvariant() : "";
+                            if (!string.IsNullOrEmpty(t)) OnAircraftInfo?.Invoke(t, tail);
+                            _log($"{dir} XP 机型 {t} / {tail}");
                         }
                         catch
                         {
