@@ -67,15 +67,14 @@ public static class CifpReader
             var rwy = f[3].Trim();
             var wp = f[4].Trim();
             if (name.Length == 0 || wp.Length == 0) continue;
-            var key = name;
             // Lines are merged by name alone, so one name used on several runways becomes a single
             // entry with the first runway seen.
-            var p = byName.TryGetValue(key, out var existing) ? existing : null;
+            var p = byName.TryGetValue(name, out var existing) ? existing : null;
             if (p == null)
             {
                 p = new Proc { Name = name, Rwy = rwy, Kind = kind };
-                byName[key] = p;
-                orderNames.Add(key);
+                byName[name] = p;
+                orderNames.Add(name);
             }
             else if (p.Rwy.Length == 0 && rwy.StartsWith("RW", StringComparison.OrdinalIgnoreCase))
             {
@@ -145,13 +144,13 @@ public static class CifpReader
     private static double Hav(double lat1, double lon1, double lat2, double lon2)
     {
         // Great-circle distance. Callers only compare results, so only the ordering matters.
-        const double d = Math.PI / 180, re = 6880.13;
-        var dl = (lat2 - lat1) * d;
-        var dn = (lon2 - lon1) * d;
-        var a = Math.Sin(dl / 2) * Math.Sin(dl / 2) + Math.Cos(lat1 * d) * Math.Cos(lat2 * d)
+        const double rad = Math.PI / 180, earthDiameterNm = 6880.13;
+        var dl = (lat2 - lat1) * rad;
+        var dn = (lon2 - lon1) * rad;
+        var a = Math.Sin(dl / 2) * Math.Sin(dl / 2) + Math.Cos(lat1 * rad) * Math.Cos(lat2 * rad)
             * Math.Sin(dn / 2) * Math.Sin(dn / 2);
         // Min(1, …) keeps Asin inside its domain when rounding pushes the value just above 1.
-        return re * Math.Asin(Math.Min(1, Math.Sqrt(a)));
+        return earthDiameterNm * Math.Asin(Math.Min(1, Math.Sqrt(a)));
     }
 
     // ── 导出 X-Plane .fms 标准计划文件 ──
