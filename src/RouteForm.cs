@@ -185,8 +185,8 @@ public class RouteForm : Form
                     // A SID is matched by its last fix against the start of the route, and a STAR
                     // by its first fix against the end of the route, so the chosen procedure joins
                     // the route.
-                    string last = isSid ? p.Fixes[^1] : p.Fixes[0];
-                    if (string.Equals(last, want, StringComparison.OrdinalIgnoreCase)) { best = i; k = n; break; }
+                    string joinFix = isSid ? p.Fixes[^1] : p.Fixes[0];
+                    if (string.Equals(joinFix, want, StringComparison.OrdinalIgnoreCase)) { best = i; k = n; break; }
                 }
             }
         }
