@@ -65,7 +65,7 @@ namespace PilotClient
 
                 var sessions = new HashSet<int>();
                 int looseHits = 0;
-                using (var doc = System.Text.Json.JsonDocument.Parse(body))
+                using (var doc = JsonDocument.Parse(body))
                     Scan(doc.RootElement, callsign, sessions, ref looseHits);
                 // Sessions are counted by distinct id, and matches without an id are each counted
                 // once. Two entries with session 7 plus one with no session give 1 + 1 = 2.

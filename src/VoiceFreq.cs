@@ -13,7 +13,7 @@ namespace PilotClient
     /// </summary>
     public class VoiceFreq
     {
-        public int Port { get; private set; } = 6812;
+        public int Port { get; private set; } = Config.BuiltinVoiceFreqPort;
         public string LastFreq { get; private set; } = "";
 
         private readonly Action<string> _log;
