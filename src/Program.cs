@@ -468,11 +468,11 @@ public class BridgeServer
                             {
                                 // After the 3-char prefix, field 0 is the callsign and field 3 the
                                 // password. For example, "#APABC1:X:Y:pw" gives ABC1 and pw.
-                                var fp = line.Substring(3).Split(':');
-                                if (fp.Length >= 4)
+                                var fields = line.Substring(3).Split(':');
+                                if (fields.Length >= 4)
                                 {
-                                    var decl = fp[0].Trim().ToUpperInvariant();
-                                    var decPass = fp[3].Trim(); // 插件明文口令，只进 UI，不落日志
+                                    var decl = fields[0].Trim().ToUpperInvariant();
+                                    var decPass = fields[3].Trim(); // 插件明文口令，只进 UI，不落日志
                                     // Callsigns outside 3..16 chars are ignored, but the line is
                                     // still forwarded.
                                     if (decl.Length >= 3 && decl.Length <= 16)
