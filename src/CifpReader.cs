@@ -141,9 +141,9 @@ public static class CifpReader
         return true;
     }
 
-    private static double Hav(double lat1, double lon1, double lat2, double lon2)
+    internal static double Hav(double lat1, double lon1, double lat2, double lon2)
     {
-        // Great-circle distance. Callers only compare results, so only the ordering matters.
+        // Great-circle distance in NM: Lookup compares it, TrackMonitor adds it up along the track.
         const double rad = Math.PI / 180, earthDiameterNm = 6880.13;
         var dl = (lat2 - lat1) * rad;
         var dn = (lon2 - lon1) * rad;

@@ -43,7 +43,7 @@ public class TrackMonitor
         var onGround = (pbh & 2) != 0;
         lock (_lock)
         {
-            if (HasPosition) DistanceNm += GreatCircleNm(LastLat, LastLon, lat, lon);
+            if (HasPosition) DistanceNm += CifpReader.Hav(LastLat, LastLon, lat, lon);
             HasPosition = true;
             LastLat = lat;
             LastLon = lon;
@@ -97,13 +97,5 @@ public class TrackMonitor
     private static bool Num(string s, out double v)
     {
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-    }
-
-    private static double GreatCircleNm(double lat1, double lon1, double lat2, double lon2)
-    {
-        const double rad = Math.PI / 180, earthNm = 3440.065;
-        var a = Math.Pow(Math.Sin((lat2 - lat1) * rad / 2), 2)
-                + Math.Cos(lat1 * rad) * Math.Cos(lat2 * rad) * Math.Pow(Math.Sin((lon2 - lon1) * rad / 2), 2);
-        return 2 * earthNm * Math.Asin(Math.Min(1, Math.Sqrt(a)));
     }
 }
